@@ -84,9 +84,9 @@ namespace PEAKSaveManager
         private readonly List<string> landingRestoreWarnings = new List<string>();
         private readonly Dictionary<string, OwnerLoadReply> ownerLoadReplies = new Dictionary<string, OwnerLoadReply>();
         private readonly HashSet<int> ownerLoadsInProgress = new HashSet<int>();
-        static readonly FieldInfo SpawnHistoryField = AccessTools.Field(typeof(Character), "savesSpawnHistory");
-        static readonly FieldInfo SpawnedItemsField = AccessTools.Field(typeof(Character), "spawnedItems");
-        static readonly MethodInfo SetSpawnHistoryMethod = AccessTools.Method(typeof(Character), "SetSpawnHistory");
+        static readonly FieldInfo SpawnHistoryField = AccessTools.Field(typeof(Luggage), "savesSpawnHistory");
+        static readonly FieldInfo SpawnedItemsField = AccessTools.Field(typeof(Luggage), "spawnedItems");
+        static readonly MethodInfo SetSpawnHistoryMethod = AccessTools.Method(typeof(Luggage), "SetSpawnHistory");
         static readonly FieldInfo ConditionalStandableField = AccessTools.Field(typeof(CollisionModifier), "standable_Conditional");
         static readonly FieldInfo LuggageStateField = AccessTools.Field(typeof(Luggage), "currentState");
 
@@ -557,7 +557,7 @@ namespace PEAKSaveManager
         private void OnDestroy()
         {
             PhotonNetwork.RemoveCallbackTarget(this);
-            try { harmony?.UnpatchSelf(); }
+            try { harmony?.UnpatchAll(PluginGuid); }
             catch (Exception ex) { Logger.LogWarning($"Failed to unpatch Harmony cleanly: {ex}"); }
             DestroyUiResources();
         }

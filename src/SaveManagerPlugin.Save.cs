@@ -46,7 +46,7 @@ namespace PEAKSaveManager
             }
         }
 
-        private bool CanAutoSaveNow() => IsRunScene(SceneManager.GetActiveScene().name) && !LoadingScreenHandler.loading &&
+        private bool CanAutoSaveNow() => SavedMapRestoration.TryGetLevelNumber(SceneManager.GetActiveScene().name, out _) && !LoadingScreenHandler.loading &&
             Character.AllCharacters.Any(character => character != null && character.player != null);
 
         // The preferred folder sits in the game folder; a folder that cannot be written falls back to the user's data folder.

@@ -219,7 +219,7 @@ namespace PEAKSaveManager
         {
             private static bool Prefix(PauseMenuMainPage __instance)
             {
-                if (Instance == null || Instance.allowVanillaQuitClick) return true;
+                if (Instance == null || Instance.allowVanillaQuitClick || !Instance.CanAutoSaveNow()) return true;
                 Instance.quitPendingSaveDecision = true;
                 Instance.quitPendingPage = __instance;
                 return false;

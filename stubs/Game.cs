@@ -779,7 +779,7 @@ public class MirageLuggage : MonoBehaviour
     public float amount, revealDistance = 6f, fadeSeconds = 1f;
     void Update()
     {
-        if (amount >= 1f) { gameObject.SetActive(false); return; }
+        if (amount >= 1f) return;
         if (Character.AllCharacters.Any(c => c != null && Vector3.Distance(c.Center, transform.position) < revealDistance)) SetState(amount + Time.deltaTime / fadeSeconds);
     }
     private void SetState(float amount) => this.amount = Mathf.Clamp01(amount);

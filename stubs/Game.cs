@@ -151,7 +151,6 @@ public class CharacterData : MonoBehaviour
     public Vector3 lookDirection = Vector3.forward, avarageVelocity, avarageLastFrameVelocity;
     public int petrify, pushes;
     internal List<CheckpointFlag> openedCheckpoints = new List<CheckpointFlag>();
-    public int CheckpointCount => openedCheckpoints.Count;
     public void SetPetrify(int amount) { petrify = Mathf.Clamp(amount, 0, 100); GetComponent<CharacterAfflictions>()?.SetStatus(CharacterAfflictions.STATUSTYPE.Petrify, petrify / 100f, false); }
     public void PushAll() => pushes++;
 }
@@ -369,7 +368,6 @@ public class MapHandler : MonoBehaviour
     void OnDestroy() { if (Instance == this) Instance = null; }
     public Segment GetCurrentSegment() => currentSegment;
     public static BiomeType GetBiomeForSegment(int segment) => Instance.segments[segment].biome;
-    public string GetBiomeID() => new string(segments.Take(4).Select(s => s.biome.ToString()[0]).ToArray());
     // Moves the run to a segment and brings every character to where it starts (the previous segment's campfire).
     public static void JumpToSegment(Segment segment)
     {
@@ -693,7 +691,6 @@ public class Luggage : MonoBehaviour
     private bool savesSpawnHistory = true;
     private List<Item> spawnedItems = new List<Item>();
     public LuggageState State => currentState;
-    public int SpawnedCount => spawnedItems.Count;
     void Awake() => ALL_LUGGAGE.Add(this);
     void OnDestroy() => ALL_LUGGAGE.Remove(this);
     // Host: a luggage of type T with an animator (Luggage_Idle, Luggage_Open), an object shown when open, and the item prefabs it spawns.

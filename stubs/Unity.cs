@@ -305,9 +305,7 @@ namespace UnityEngine
         public static float time => (float)Simulation.now;
         public static float deltaTime => Simulation.Step;
         public static float unscaledDeltaTime => Simulation.Step;
-        public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static int frameCount => Simulation.frames;
     }
 
     public static class Debug

@@ -71,7 +71,6 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style = null) { Record("window", text); func(id); return clientRect; }
         public static void DragWindow(Rect position) { }
         public static void Label(Rect position, string text, GUIStyle style = null) => Record("label", text);
-        public static void Box(Rect position, string text, GUIStyle style = null) => Record("box", text);
         public static void DrawTexture(Rect position, Texture image) { }
 
         internal static void Record(string kind, string caption) => Drawn.Add((kind, caption));
@@ -99,7 +98,6 @@ namespace UnityEngine
     public static class GUILayout
     {
         public static GUILayoutOption Width(float width) => new();
-        public static GUILayoutOption Height(float height) => new();
         public static GUILayoutOption ExpandWidth(bool expand) => new();
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
@@ -109,8 +107,6 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Record("label", text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("label", text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(text);
@@ -129,8 +125,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
 }

@@ -51,11 +51,8 @@ namespace Zorro.Core.Serizalization
         readonly MemoryStream stream = new();
         readonly BinaryWriter w;
         public BinarySerializer() => w = new BinaryWriter(stream);
-        public void WriteByte(byte value) => w.Write(value);
-        public void WriteBool(bool value) => w.Write(value);
         public void WriteUshort(ushort value) => w.Write(value);
         public void WriteInt(int value) => w.Write(value);
-        public void WriteFloat(float value) => w.Write(value);
         public void WriteString(string value) => w.Write(value ?? "");
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
     }
@@ -65,10 +62,8 @@ namespace Zorro.Core.Serizalization
         readonly BinaryReader r;
         public BinaryDeserializer(byte[] buffer) => r = new BinaryReader(new MemoryStream(buffer));
         public byte ReadByte() => r.ReadByte();
-        public bool ReadBool() => r.ReadBoolean();
         public ushort ReadUShort() => r.ReadUInt16();
         public int ReadInt() => r.ReadInt32();
-        public float ReadFloat() => r.ReadSingle();
         public string ReadString() => r.ReadString();
     }
 }

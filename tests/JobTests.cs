@@ -107,6 +107,7 @@ public sealed class JobTests : IDisposable
         Run("hurt Cold 0.25");
         Save("first");
         var time = DayNightManager.instance.timeOfDay;
+        PhotonNetwork.Destroy(Spike().gameObject);
         Run("walk 10 1 10", "hurt Injury 0.3", "drop", "walk 2 1 3", "interact", "walk 0 1 13", "interact", "wait 60");
         Assert.Equal(Campfire.FireState.Lit, UnityEngine.Object.FindFirstObjectByType<Campfire>().state);
 
@@ -123,12 +124,17 @@ public sealed class JobTests : IDisposable
         Assert.Contains("Bandage", player.player.backpackSlot.ToString());
         Assert.All(UnityEngine.Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None), l => Assert.Equal(Luggage.LuggageState.Closed, l.State));
         Assert.All(UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None), f => Assert.Equal(Campfire.FireState.Unlit, f.state));
-        var ground = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(i => i.holderCharacter == null && i.itemState == ItemState.Ground);
-        Assert.Equal("Flare(Clone)", Assert.Single(ground).name);
-        Assert.Equal(new Vector3(4f, 1.5f, 3f), UnityEngine.Object.FindObjectsByType<PhotonView>(FindObjectsSortMode.None).Single(v => v.name == "ClimbingSpike(Clone)").transform.position);
+        Assert.Equal(new[] { "Flare(Clone)" }, GroundItems());
+        Assert.Equal(new Vector3(4f, 1.5f, 3f), Spike().transform.position);
         Assert.InRange(DayNightManager.instance.timeOfDay, time, time + 0.1f);
         Assert.InRange(RunManager.Instance.RunTime, 0f, 10f);
+        Run("walk 2 1 3", "interact", "wait 1");
+        Assert.Equal(3, GroundItems().Length);
     }
+
+    static string[] GroundItems() => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
+        .Where(i => i.holderCharacter == null && i.itemState == ItemState.Ground).Select(i => i.name).ToArray();
+    static PhotonView Spike() => UnityEngine.Object.FindObjectsByType<PhotonView>(FindObjectsSortMode.None).Single(v => v.name == "ClimbingSpike(Clone)");
 
     [Fact]
     public void LoadFromTheAirportLoadsTheLevelBundleWithTheSavedSeedAndSegment()

@@ -66,7 +66,7 @@ namespace PEAKSaveManager
                     Logger.LogWarning($"Save folder '{directory}' is not writable: {ex.Message}");
                     continue;
                 }
-                if (saveDirectory != directory)
+                if (directory != preferredSaveDirectory && saveDirectory != directory)
                 {
                     Logger.LogWarning($"Saving to '{directory}'.");
                     if (showStatus) SetStatus($"Game folder is not writable; saving to '{directory}'.", Color.yellow, 5f);

@@ -206,6 +206,9 @@ namespace PEAKSaveManager
                 if (texture != null) Destroy(texture);
             stylesBuilt = false;
             if (pauseMenuPage != null) Destroy(pauseMenuPage.gameObject);
+            if (pauseMenuMainPage != null)
+                foreach (var button in pauseMenuMainPage.GetComponentsInChildren<Button>(true))
+                    if (button.name == PauseMenuButtonObjectName) Destroy(button.gameObject);
         }
 
         [HarmonyPatch(typeof(PauseMenuMainPage), "OnPageEnter")]

@@ -249,7 +249,6 @@ public class CharacterItems : MonoBehaviour
 
 public class Player : MonoBehaviour
 {
-    public static Player localPlayer;
     public ItemSlot[] itemSlots = { new ItemSlot(0), new ItemSlot(1), new ItemSlot(2) };
     public ItemSlot tempFullSlot = new ItemSlot(250);
     public BackpackSlot backpackSlot = new BackpackSlot();
@@ -288,12 +287,12 @@ public static class PlayerHandler
     public static void RegisterCharacter(Character character)
     {
         character.IsRegisteredToPlayer = true;
-        if (character.IsLocal) { Character.localCharacter = character; Player.localPlayer = character.player; }
+        if (character.IsLocal) Character.localCharacter = character;
         foreach (var luggage in UnityEngine.Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None)) luggage.OnCharacterRegistered(character);
     }
 }
 
-public class CheckpointFlag : MonoBehaviour { public void Interact(Character interactor) { if (!interactor.data.openedCheckpoints.Contains(this)) interactor.data.openedCheckpoints.Add(this); } }
+public class CheckpointFlag : MonoBehaviour { }
 
 public class CollisionModifier : MonoBehaviour
 {
@@ -526,9 +525,8 @@ public class PauseMenuMainPage : UIPage
     }
     public void Open() { Handler.gameObject.SetActive(true); Handler.TransitionToPage(this); }
     public void Close() => Handler.gameObject.SetActive(false);
-    public float openedAt;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void OnPageEnter() => openedAt = Time.time;
+    public override void OnPageEnter() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnQuitClicked()
     {
@@ -570,7 +568,6 @@ public class Item : MonoBehaviour
     public void SetKinematicNetworked(bool value, Vector3 position, Quaternion rotation) { rig.isKinematic = value; transform.position = position; transform.rotation = rotation; }
     public void SetUseRemainingPercentage(float percentage) => GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value = percentage;
     // Host: pick this ground item up into the interactor's inventory.
-    public void Interact(Character interactor) { if (holderCharacter == null && interactor.player.AddItem(itemID, data, out _)) PhotonNetwork.Destroy(gameObject); }
     public override string ToString() => $"{name} #{itemID} {itemState} at {transform.position} {data}";
 }
 

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ExitGames.Client.Photon
 {
     public class EventData { public byte Code; public object CustomData; public int Sender; }
-    public struct SendOptions { public bool Reliability; public static readonly SendOptions SendReliable = new SendOptions { Reliability = true }; }
+    public struct SendOptions { public static readonly SendOptions SendReliable = new SendOptions(); }
 }
 
 namespace Photon.Realtime
@@ -26,7 +26,6 @@ namespace Photon.Realtime
     }
     public class Room
     {
-        public string Name { get; set; } = "offline room";
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public Player GetPlayer(int id) => Players.TryGetValue(id, out var p) ? p : null;
     }

@@ -58,7 +58,7 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
         public static List<(string kind, string caption)> Drawn = new(), LastFrame = new();
         public static bool enabled = true;
-        public static Color color = Color.white, backgroundColor = Color.white;
+        public static Color color = Color.white;
         public static GUISkin skin = new();
         static readonly List<(string caption, int nth)> pending = new(), clicks = new();
         static string typed;
@@ -70,7 +70,6 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style = null) { Record("window", text); func(id); return clientRect; }
         public static void DragWindow(Rect position) { }
-        public static void Label(Rect position, string text, GUIStyle style = null) => Record("label", text);
         public static void DrawTexture(Rect position, Texture image) { }
 
         internal static void Record(string kind, string caption) => Drawn.Add((kind, caption));
@@ -86,7 +85,7 @@ namespace UnityEngine
         }
         internal static string TextField(string text) { if (typed != null) { text = typed; typed = null; } Record("textfield", text); return text; }
         internal static void BeginFrame() { Drawn = new(); clicks.AddRange(pending); pending.Clear(); }
-        internal static void Prepare() { enabled = true; color = backgroundColor = Color.white; }
+        internal static void Prepare() { enabled = true; color = Color.white; }
         internal static void EndFrame()
         {
             foreach (var (caption, nth) in clicks) Debug.LogWarning($"GUI: no button '{caption}' (#{nth}) was drawn; click ignored.");

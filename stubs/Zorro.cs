@@ -61,7 +61,6 @@ namespace Zorro.Core.Serizalization
     {
         readonly BinaryReader r;
         public BinaryDeserializer(byte[] buffer) => r = new BinaryReader(new MemoryStream(buffer));
-        public byte ReadByte() => r.ReadByte();
         public ushort ReadUShort() => r.ReadUInt16();
         public int ReadInt() => r.ReadInt32();
         public string ReadString() => r.ReadString();
@@ -79,15 +78,10 @@ namespace Zorro.UI
 
     public class UIPageHandler : MonoBehaviour
     {
-        readonly List<UIPage> registered = new();
         public UIPage currentPage { get; private set; }
-        public void RegisterPage(UIPage page) { if (!registered.Contains(page)) registered.Add(page); }
-        IEnumerable<UIPage> Pages => GetComponentsInChildren<UIPage>(true).Concat(registered.Where(p => p != null)).Distinct();
-        public T TransitionToPage<T>() where T : UIPage { var page = Pages.OfType<T>().FirstOrDefault(); if (page != null) TransitionToPage(page); return page; }
         public void TransitionToPage(UIPage page)
         {
             if (page == null || page == currentPage) return;
-            RegisterPage(page);
             var old = currentPage;
             currentPage = page;
             if (old != null) { old.OnPageExit(); old.gameObject.SetActive(false); }

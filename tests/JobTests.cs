@@ -104,10 +104,13 @@ public sealed class JobTests : IDisposable
         var player = World.Local;
         player.transform.eulerAngles = new Vector3(0f, 90f, 0f);
         player.data.lookValues = new Vector2(30f, -10f);
+        player.data.currentStamina = 0.5f;
         Run("hurt Cold 0.25");
         Save("first");
         var time = DayNightManager.instance.timeOfDay;
         PhotonNetwork.Destroy(Spike().gameObject);
+        PhotonNetwork.Instantiate("ClimbingSpike", new Vector3(8f, 1.5f, 3f), Quaternion.identity);
+        player.data.currentStamina = 0.9f;
         Run("walk 10 1 10", "hurt Injury 0.3", "drop", "walk 2 1 3", "interact", "walk 0 1 13", "interact", "wait 60");
         Assert.Equal(Campfire.FireState.Lit, UnityEngine.Object.FindFirstObjectByType<Campfire>().state);
 
@@ -118,6 +121,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(90f, player.transform.eulerAngles.y, 1);
         Assert.Equal(new Vector2(30f, -10f), player.data.lookValues);
         Assert.Equal(0.25f, Status(CharacterAfflictions.STATUSTYPE.Cold), 3);
+        Assert.Equal(0.5f, player.data.currentStamina);
         Assert.Equal(0f, Status(CharacterAfflictions.STATUSTYPE.Injury));
         Assert.Equal(new[] { "Rope", "Flare", "Bandage" }, player.player.itemSlots.Select(slot => slot.prefab?.name));
         Assert.Equal("Bandage", player.data.currentItem.name.Replace("(Clone)", ""));
@@ -126,6 +130,7 @@ public sealed class JobTests : IDisposable
         Assert.All(UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None), f => Assert.Equal(Campfire.FireState.Unlit, f.state));
         Assert.Equal(new[] { "Flare(Clone)" }, GroundItems());
         Assert.Equal(new Vector3(4f, 1.5f, 3f), Spike().transform.position);
+        Assert.All(UnityEngine.Object.FindObjectsByType<MirageLuggage>(FindObjectsSortMode.None), mirage => Assert.Equal(0f, mirage.amount));
         Assert.InRange(DayNightManager.instance.timeOfDay, time, time + 0.1f);
         Assert.InRange(RunManager.Instance.RunTime, 0f, 10f);
         Run("walk 2 1 3", "interact", "wait 1");

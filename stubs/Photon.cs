@@ -78,6 +78,12 @@ namespace Photon.Pun
         }
         public static void Deliver(EventData photonEvent) { foreach (var t in callbackTargets.ToArray()) (t as IOnEventCallback)?.OnEvent(photonEvent); }
         public static Player AddPlayer(string nickName) { var p = new Player(nextActor++, nickName); CurrentRoom.Players[p.ActorNumber] = p; return p; }
+        public static void RemovePlayer(int actorNumber)
+        {
+            if (CurrentRoom == null || !CurrentRoom.Players.Remove(actorNumber)) return;
+            if (MasterClient?.ActorNumber == actorNumber) MasterClient = PlayerList.FirstOrDefault();
+            foreach (var v in Views.Values.Where(v => v != null && v.OwnerActorNr == actorNumber).ToList()) UnityEngine.Object.Destroy(v.gameObject);
+        }
         public static bool SetMasterClient(Player masterClientPlayer) { if (CurrentRoom?.GetPlayer(masterClientPlayer.ActorNumber) == null) return false; MasterClient = masterClientPlayer; return true; }
         public static void RegisterPrefab(string prefabName, GameObject prefab) => prefabs[prefabName] = prefab;
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)

@@ -67,6 +67,14 @@ public class MultiplayerTests : IDisposable
     }
 
     [Fact]
+    public void HostLoadStopsWhenAPlayerLeaves()
+    {
+        Run("join Ann", "pause", "click Save Manager", "type first", "click Save", "click Load");
+        for (int i = 0; i < 300; i++) { if (Sent(2).Contains("probe")) PhotonNetwork.RemovePlayer(2); Simulation.RunFrames(1); }
+        Assert.Contains("Status: Load failed: A player left during player restoration.", log.ToString());
+    }
+
+    [Fact]
     public void ClientAnswersItsHost()
     {
         Run("pause", "click Save Manager", "type c", "click Save", "click Close");

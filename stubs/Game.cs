@@ -567,7 +567,6 @@ public class Item : MonoBehaviour
     }
     public void SetKinematicNetworked(bool value, Vector3 position, Quaternion rotation) { rig.isKinematic = value; transform.position = position; transform.rotation = rotation; }
     public void SetUseRemainingPercentage(float percentage) => GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value = percentage;
-    // Host: pick this ground item up into the interactor's inventory.
     public override string ToString() => $"{name} #{itemID} {itemState} at {transform.position} {data}";
 }
 

@@ -49,6 +49,10 @@ namespace PEAKSaveManager
             {
                 throw new InvalidOperationException("The save does not identify a map. Loading into the current map is disabled.");
             }
+            if (!string.IsNullOrWhiteSpace(envelope.metadata.sceneName) && !IsRunScene(envelope.metadata.sceneName) && IsRunScene(SceneManager.GetActiveScene().name))
+            {
+                throw new InvalidOperationException("The save was made in the Airport; load it from the Airport.");
+            }
             
             if (!string.IsNullOrWhiteSpace(targetScene))
             {

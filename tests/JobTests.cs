@@ -205,6 +205,7 @@ public sealed class JobTests : IDisposable
     [Theory]
     [InlineData("{\"sceneName\": \"Level_1\", \"levelName\": \"Level_2\"}", "[{\"playerName\": \"Scout\"}]", "Load failed: Saved map identifiers disagree")]
     [InlineData("{\"sceneName\": \"Level_1\"}", "[]", "Save file has no player snapshots.")]
+    [InlineData("{\"sceneName\": \"Airport\"}", "[{\"playerName\": \"Scout\"}]", "Load failed: The save was made in the Airport")]
     public void RefusedLoadEndsInAStatusAndChangesNothing(string metadata, string players, string status)
     {
         Run("walk 3 1 3");

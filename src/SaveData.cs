@@ -122,6 +122,7 @@ internal sealed class GroundItemSnapshot : ItemDataSnapshot
     public bool isKinematic;
     public Vector3Snapshot velocity;
     public Vector3Snapshot angularVelocity;
+    public List<ItemSlotSnapshot> backpackSlots = new List<ItemSlotSnapshot>();
 }
 
 [Serializable]

@@ -135,6 +135,8 @@ namespace PEAKSaveManager
                 };
                 TryGetItemInstanceData(item, out var data);
                 snapshot.dataEntries = CaptureItemData(data);
+                if (data != null && data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData contents) && contents?.itemSlots != null)
+                    snapshot.backpackSlots.AddRange(contents.itemSlots.Select(CaptureSlot));
                 envelope.groundItems.Add(snapshot);
             }
             foreach (var view in FindWorldObjects())

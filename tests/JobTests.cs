@@ -137,6 +137,17 @@ public sealed class JobTests : IDisposable
         Assert.Equal(3, GroundItems().Length);
     }
 
+    [Fact]
+    public void LoadRestoresWhatABackpackOnTheGroundHolds()
+    {
+        World.Local.refs.items.DropItemFromSlotRPC(3, new Vector3(1f, 0.1f, 2f));
+        Save("pack");
+        World.Start(root);
+        Load();
+        var pack = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(i => i.name == "Backpack(Clone)");
+        Assert.Contains("BackpackData=[Bandage, empty, empty, empty]", pack.ToString());
+    }
+
     static string[] GroundItems() => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
         .Where(i => i.holderCharacter == null && i.itemState == ItemState.Ground).Select(i => i.name).ToArray();
     static PhotonView Spike() => UnityEngine.Object.FindObjectsByType<PhotonView>(FindObjectsSortMode.None).Single(v => v.name == "ClimbingSpike(Clone)");

@@ -432,6 +432,14 @@ namespace PEAKSaveManager
             if (snapshot.flareActive.HasValue) SetItemDataEntry(data, DataEntryKey.Lit, new BoolItemData { Value = snapshot.flareActive.Value });
             if (snapshot.screamTime.HasValue) SetItemDataEntry(data, DataEntryKey.ScoutCooldown, new FloatItemData { Value = Mathf.Max(0f, snapshot.screamTime.Value) });
             if (snapshot.spawnedBees.HasValue) SetItemDataEntry(data, DataEntryKey.SpawnedBees, new BoolItemData { Value = snapshot.spawnedBees.Value });
+            if (snapshot.backpackSlots.Count > 0 && TryEnsureBackpackData(data, out BackpackData backpack))
+            {
+                for (int i = 0; i < backpack.itemSlots.Length; i++)
+                {
+                    backpack.itemSlots[i].EmptyOut();
+                    if (i < snapshot.backpackSlots.Count) SetItemSlot(backpack.itemSlots[i], snapshot.backpackSlots[i]);
+                }
+            }
         }
 
         private static bool TryGetItemInstanceData(Item item, out ItemInstanceData data)

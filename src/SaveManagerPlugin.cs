@@ -64,8 +64,10 @@ namespace PEAKSaveManager
                 }
             }
 
+            // The open level is loaded again when it was generated from another seed.
             var mustLoadScene = !string.IsNullOrEmpty(targetScene) &&
-                                !string.Equals(SceneManager.GetActiveScene().name, targetScene, StringComparison.OrdinalIgnoreCase);
+                                (!string.Equals(SceneManager.GetActiveScene().name, targetScene, StringComparison.OrdinalIgnoreCase) ||
+                                 (envelope.metadata.levelSeed != 0 && FindFirstObjectByType<LevelGeneration>()?.seed != envelope.metadata.levelSeed));
 
             if (envelope.metadata.levelSeed != 0)
             {

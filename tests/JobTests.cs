@@ -171,6 +171,18 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void LoadIntoTheSameLevelFromAnotherRunRegeneratesTheSavedSeed()
+    {
+        var seed = Seed();
+        Save("one");
+        Run("scene Level_1");
+        Assert.NotEqual(seed, Seed());
+        Load();
+        Assert.Contains("Status: Loaded save successfully (1/1 players).", log.ToString());
+        Assert.Equal(seed, Seed());
+    }
+
+    [Fact]
     public void DeleteAsksFirst()
     {
         Save("one");

@@ -64,10 +64,13 @@ namespace PEAKSaveManager
                 }
             }
 
-            // The open level is loaded again when it was generated from another seed.
+            // The open level is loaded again when it was generated from another seed, or has moved on from a saved Beach,
+            // which is not jumped back to.
             var mustLoadScene = !string.IsNullOrEmpty(targetScene) &&
                                 (!string.Equals(SceneManager.GetActiveScene().name, targetScene, StringComparison.OrdinalIgnoreCase) ||
-                                 (envelope.metadata.levelSeed != 0 && FindFirstObjectByType<LevelGeneration>()?.seed != envelope.metadata.levelSeed));
+                                 (envelope.metadata.levelSeed != 0 && FindFirstObjectByType<LevelGeneration>()?.seed != envelope.metadata.levelSeed) ||
+                                 (ClampSegment(envelope.metadata.currentSegment) == Segment.Beach && MapHandler.Exists &&
+                                  FindFirstObjectByType<MapHandler>()?.GetCurrentSegment() != Segment.Beach));
 
             if (envelope.metadata.levelSeed != 0)
             {

@@ -111,8 +111,7 @@ public sealed class JobTests : IDisposable
         PhotonNetwork.Destroy(Spike().gameObject);
         PhotonNetwork.Instantiate("ClimbingSpike", new Vector3(8f, 1.5f, 3f), Quaternion.identity);
         player.data.currentStamina = 0.9f;
-        Run("walk 10 1 10", "hurt Injury 0.3", "drop", "walk 2 1 3", "interact", "walk 0 1 13", "interact", "wait 60");
-        Assert.Equal(Campfire.FireState.Lit, UnityEngine.Object.FindFirstObjectByType<Campfire>().state);
+        Run("walk 10 1 10", "hurt Injury 0.3", "drop", "walk 2 1 3", "interact", "wait 60");
 
         Load();
         Assert.Contains("Status: Loaded save successfully (1/1 players).", log.ToString());
@@ -127,7 +126,6 @@ public sealed class JobTests : IDisposable
         Assert.Equal("Bandage", player.data.currentItem.name.Replace("(Clone)", ""));
         Assert.Contains("Bandage", player.player.backpackSlot.ToString());
         Assert.All(UnityEngine.Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None), l => Assert.Equal(Luggage.LuggageState.Closed, l.State));
-        Assert.All(UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None), f => Assert.Equal(Campfire.FireState.Unlit, f.state));
         Assert.Equal(new[] { "Flare(Clone)" }, GroundItems());
         Assert.Equal(new Vector3(4f, 1.5f, 3f), Spike().transform.position);
         Assert.All(UnityEngine.Object.FindObjectsByType<MirageLuggage>(FindObjectsSortMode.None), mirage => Assert.Equal(0f, mirage.amount));
@@ -135,6 +133,17 @@ public sealed class JobTests : IDisposable
         Assert.InRange(RunManager.Instance.RunTime, 0f, 10f);
         Run("walk 2 1 3", "interact", "wait 1");
         Assert.Equal(3, GroundItems().Length);
+    }
+
+    [Fact]
+    public void LoadOfABeachSaveAfterTheFirstCampfireGoesBackToTheBeach()
+    {
+        Save("beach");
+        Run("walk 0 1 13", "interact");
+        Assert.Equal(Campfire.FireState.Lit, UnityEngine.Object.FindFirstObjectByType<Campfire>().state);
+        Load();
+        Assert.Equal(Segment.Beach, MapHandler.Instance.GetCurrentSegment());
+        Assert.All(UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None), f => Assert.Equal(Campfire.FireState.Unlit, f.state));
     }
 
     [Fact]

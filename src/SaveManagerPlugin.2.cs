@@ -299,14 +299,14 @@ namespace PEAKSaveManager
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     }
 
-    // Newest map revision wins for each luggage network view.
+    // Newest map revision wins for each luggage network view, within one room's host.
     internal sealed class LuggageRevisions
     {
         private readonly Dictionary<int, long> revisions = new Dictionary<int, long>();
-        private int host; private string scene;
+        private int host; private string scene; private Room room;
         internal void Receive(int actor, string sceneName, long revision, IEnumerable<LuggageRestoreState> states)
         {
-            if (host != actor || scene != sceneName) { revisions.Clear(); host = actor; scene = sceneName; }
+            if (host != actor || scene != sceneName || room != PhotonNetwork.CurrentRoom) { revisions.Clear(); host = actor; scene = sceneName; room = PhotonNetwork.CurrentRoom; }
             foreach (LuggageRestoreState state in states) {
                 long current;
                 if (!revisions.TryGetValue(state.viewId, out current) || revision > current) revisions[state.viewId] = revision;
@@ -314,7 +314,7 @@ namespace PEAKSaveManager
         }
         internal bool IsCurrent(int actor, string sceneName, long revision, int viewId)
         {
-            long current; return host == actor && scene == sceneName && revisions.TryGetValue(viewId, out current) && current == revision;
+            long current; return host == actor && scene == sceneName && room == PhotonNetwork.CurrentRoom && revisions.TryGetValue(viewId, out current) && current == revision;
         }
     }
 }

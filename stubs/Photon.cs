@@ -77,6 +77,8 @@ namespace Photon.Pun
             return true;
         }
         public static void Deliver(EventData photonEvent) { foreach (var t in callbackTargets.ToArray()) (t as IOnEventCallback)?.OnEvent(photonEvent); }
+        // The local player moves to a new room that holds only them; they host it until another player is made host.
+        public static void JoinRoom() { CurrentRoom = new Room(); CurrentRoom.Players[LocalPlayer.ActorNumber] = MasterClient = LocalPlayer; nextActor = 2; }
         public static Player AddPlayer(string nickName) { var p = new Player(nextActor++, nickName); CurrentRoom.Players[p.ActorNumber] = p; return p; }
         public static void RemovePlayer(int actorNumber)
         {

@@ -85,9 +85,10 @@ public class MultiplayerTests : IDisposable
         var ann = PhotonNetwork.AddPlayer("Ann").ActorNumber;
         var view = World.Local.GetComponent<PhotonView>().ViewID;
         var luggage = Luggage.ALL_LUGGAGE.First(l => l.GetType() == typeof(Luggage));
-        var batch = JsonConvert.SerializeObject(new LuggageBatch { scene = "Level_1", revision = 1, states = { new LuggageRestoreState {
+        string Batch(long revision, bool open) => JsonConvert.SerializeObject(new LuggageBatch { scene = "Level_1", revision = revision, states = { new LuggageRestoreState {
             viewId = luggage.GetComponent<PhotonView>().ViewID, type = typeof(Luggage).FullName, name = luggage.name,
-            position = new Vector3Snapshot(luggage.transform.position), open = true, activated = true } } });
+            position = new Vector3Snapshot(luggage.transform.position), open = open, activated = open } } });
+        var batch = Batch(2, true);
 
         Send(ann, "probe", "n", view, Expiry(), "");
         Send(host, "probe", "e", view, Expiry(-1), "");
@@ -107,6 +108,13 @@ public class MultiplayerTests : IDisposable
         Assert.True(Vector3.Distance(World.Local.transform.position, saved["position"].ToObject<Vector3Snapshot>().ToUnity()) < 0.1f);
         Assert.Equal(Luggage.LuggageState.Open, luggage.State);
         Assert.All(PhotonNetwork.Outbox, e => Assert.Equal(new[] { host }, e.TargetActors));
+
+        // The same host actor in another room starts its revisions again.
+        PhotonNetwork.JoinRoom();
+        PhotonNetwork.SetMasterClient(PhotonNetwork.AddPlayer("Host"));
+        Send(host, "luggage", "next", 0, Expiry(), Batch(1, false));
+        for (int i = 0; i < 900 && Answer("next") == null; i++) Simulation.RunFrames(1);
+        Assert.Equal(Luggage.LuggageState.Closed, luggage.State);
     }
 
     [Fact]

@@ -111,7 +111,8 @@ namespace PEAKSaveManager
                 envelope.containerStates.Add(new ContainerSnapshot
                 {
                     containerType = state.type, objectName = state.name, objectPath = state.path, position = state.position,
-                    state = state.open ? 1 : 0, activatedObjectActive = state.activated, boolA = state.spent, boolB = state.revivedPlayers
+                    // A luggage still opening has not spawned its items: it is saved closed, to be opened again.
+                    state = LuggageStateField.GetValue(luggage).ToString() == "Open" ? 1 : 0, activatedObjectActive = state.activated, boolA = state.spent, boolB = state.revivedPlayers
                 });
             }
             foreach (var mirage in FindObjectsByType<MirageLuggage>(FindObjectsSortMode.None))

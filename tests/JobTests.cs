@@ -87,6 +87,18 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void AutosaveDuringALuggageOpeningLoadsItClosedToBeOpenedAgain()
+    {
+        Run("walk 2 1 3");
+        Simulation.RunSeconds(299.8f - Time.time);
+        Run("interact", "wait 1");
+        World.Start(root);
+        Load();
+        Run("walk 2 1 3", "interact", "wait 1");
+        Assert.Equal(3, GroundItems().Length);
+    }
+
+    [Fact]
     public void AutosaveWaitsWhileTheWindowIsOpenAndOutsideALevel()
     {
         var autosave = Path.Combine(Saves, "Autosave.json");

@@ -136,8 +136,7 @@ namespace PEAKSaveManager
                 };
                 TryGetItemInstanceData(item, out var data);
                 snapshot.dataEntries = CaptureItemData(data);
-                if (data != null && data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData contents) && contents?.itemSlots != null)
-                    snapshot.backpackSlots.AddRange(contents.itemSlots.Select(CaptureSlot));
+                snapshot.backpackSlots.AddRange(CaptureBackpackSlots(data));
                 envelope.groundItems.Add(snapshot);
             }
             foreach (var view in FindWorldObjects())
@@ -223,8 +222,7 @@ namespace PEAKSaveManager
             {
                 inventory.hasBackpack = true;
                 inventory.backpackType = backpack.backpackType.ToString();
-                if (backpack.data != null && backpack.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData contents) && contents?.itemSlots != null)
-                    inventory.backpackSlots.AddRange(contents.itemSlots.Select(CaptureSlot));
+                inventory.backpackSlots.AddRange(CaptureBackpackSlots(backpack.data));
             }
             var held = character.data.currentItem;
             if (held != null) inventory.heldItemId = held.itemID;
@@ -245,6 +243,10 @@ namespace PEAKSaveManager
             snapshot.dataEntries = CaptureItemData(slot.data);
             return snapshot;
         }
+
+        private static IEnumerable<ItemSlotSnapshot> CaptureBackpackSlots(ItemInstanceData data) =>
+            data != null && data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData contents) && contents?.itemSlots != null
+                ? contents.itemSlots.Select(CaptureSlot) : Enumerable.Empty<ItemSlotSnapshot>();
 
         private static List<ItemDataEntrySnapshot> CaptureItemData(ItemInstanceData data) =>
             data?.data == null ? new List<ItemDataEntrySnapshot>() : data.data

@@ -582,7 +582,7 @@ namespace PEAKSaveManager
         {
             var count = CharacterAfflictions.NumStatusTypes;
             var caps = new float[count];
-            var locked = new bool[count];
+            var damageScaled = new bool[count];
             var amounts = new float[count];
             for (var i = 0; i < count; i++)
             {
@@ -591,7 +591,7 @@ namespace PEAKSaveManager
                 {
                     caps[i] = character.refs.afflictions.GetStatusCap(statusType);
                 }
-                locked[i] =
+                damageScaled[i] =
                     statusType == CharacterAfflictions.STATUSTYPE.Injury ||
                     statusType == CharacterAfflictions.STATUSTYPE.Curse ||
                     statusType == CharacterAfflictions.STATUSTYPE.Poison ||
@@ -616,11 +616,11 @@ namespace PEAKSaveManager
             }
 
             PlayerRestoration.BuildStatusReplay(
-                caps, locked, amounts, Ascents.etcDamageMultiplier,
-                out var targetCaps, out var amountsByType);
+                caps, damageScaled, amounts, Ascents.etcDamageMultiplier,
+                out var clear, out var replay);
             var view = GetPhotonView(character);
-            view.RPC("RPC_ApplyStatusesFromFloatArray", RpcTarget.All, new object[] { targetCaps });
-            view.RPC("RPC_ApplyStatusesFromFloatArray", RpcTarget.All, new object[] { amountsByType });
+            view.RPC("RPC_ApplyStatusesFromFloatArray", RpcTarget.All, new object[] { clear });
+            view.RPC("RPC_ApplyStatusesFromFloatArray", RpcTarget.All, new object[] { replay });
         }
 
         private static bool IsRestorableRemoteStatus(CharacterAfflictions.STATUSTYPE type)

@@ -244,21 +244,21 @@ namespace PEAKSaveManager
             }
             else if (legacy != null)
             {
-                foreach (var item in legacy)
+                foreach (var luggage in legacy)
                 {
-                    if (item == null) continue;
-                    if (item.state < 0 || item.state > 1)
+                    if (luggage == null) continue;
+                    if (luggage.state < 0 || luggage.state > 1)
                         throw new InvalidOperationException("Invalid legacy luggage state.");
                     snapshots.Add(new LuggageRestoreState
                     {
-                        type = item.isRespawnChest ? typeof(RespawnChest).FullName : null,
-                        name = NormalizeObjectName(item.objectName),
-                        path = item.objectPath,
-                        position = item.position,
-                        open = item.state == 1,
-                        activated = item.activatedObjectActive ?? item.state == 1,
-                        spent = item.respawnChestSpent,
-                        revivedPlayers = item.respawnChestRevivedPlayers
+                        type = luggage.isRespawnChest ? typeof(RespawnChest).FullName : null,
+                        name = NormalizeObjectName(luggage.objectName),
+                        path = luggage.objectPath,
+                        position = luggage.position,
+                        open = luggage.state == 1,
+                        activated = luggage.activatedObjectActive ?? luggage.state == 1,
+                        spent = luggage.respawnChestSpent,
+                        revivedPlayers = luggage.respawnChestRevivedPlayers
                     });
                 }
             }
@@ -354,7 +354,7 @@ namespace PEAKSaveManager
             if (snapshot.position == null || double.IsNaN(LandingSelection.DistanceSquared(snapshot.position, snapshot.position)))
                 throw new InvalidOperationException("Saved landing position is missing or nonfinite.");
             if (ConditionalStandableField == null) throw new InvalidOperationException("Native terrain standability API changed.");
-            var only = snapshot.position.ToUnity();
+            var savedPosition = snapshot.position.ToUnity();
             var mapLayer = LayerMask.NameToLayer("Map");
             if (mapLayer < 0) throw new InvalidOperationException("Cannot check saved landing: Map collision layer is missing.");
             Physics.SyncTransforms();
@@ -364,14 +364,14 @@ namespace PEAKSaveManager
                 if (part != null && part.partType == BodypartType.Hip)
                     ragdollRadius = Vector3.Distance(character.Center, part.transform.position);
             var torsoHeight = Mathf.Clamp(character.data.targetHipHeight + ragdollRadius, 0.9f, 1.4f);
-            if (HasLandingSupport(character, only, torsoHeight, mask, true)) return snapshot;
+            if (HasLandingSupport(character, savedPosition, torsoHeight, mask, true)) return snapshot;
             var candidates = new List<Vector3Snapshot>();
             for (var x = -8f; x <= 8f; x += 0.5f)
                 for (var z = -8f; z <= 8f; z += 0.5f)
                 {
                     if (x * x + z * z > 64f) continue;
                     foreach (var hit in Physics.RaycastAll(
-                        only + new Vector3(x, 10f, z), Vector3.down, 20f, mask, QueryTriggerInteraction.Ignore))
+                        savedPosition + new Vector3(x, 10f, z), Vector3.down, 20f, mask, QueryTriggerInteraction.Ignore))
                     {
                         if (!IsSafeLandingSurface(character, hit)) continue;
                         var candidate = hit.point + Vector3.up * torsoHeight;
@@ -386,10 +386,10 @@ namespace PEAKSaveManager
                 snapshot.playerName + "'. Saved position is unsafe; player teleport cancelled.");
             var corrected = JsonConvert.DeserializeObject<PlayerSnapshot>(JsonConvert.SerializeObject(snapshot));
             corrected.position = recovered;
-            var offset = Vector3.Distance(only, recovered.ToUnity());
+            var offset = Vector3.Distance(savedPosition, recovered.ToUnity());
             var warning = string.Format("{0}: stable landing offset {1:F1}m", snapshot.playerName, offset);
             landingRestoreWarnings.Add(warning);
-            Logger.LogWarning(warning + "; saved=" + only.ToString("F3") + ", landing=" +
+            Logger.LogWarning(warning + "; saved=" + savedPosition.ToString("F3") + ", landing=" +
                 recovered.ToUnity().ToString("F3") + ". Save file unchanged.");
             return corrected;
         }

@@ -100,7 +100,7 @@ internal static class PlayerLoadRestoration
         int mainSlotCount,
         Func<byte, ushort?> getItemId)
     {
-        if (snapshot == null || snapshot.heldItemId == 65535)
+        if (snapshot == null || snapshot.heldItemId == ushort.MaxValue)
         {
             return null;
         }
@@ -142,7 +142,7 @@ internal static class PlayerLoadRestoration
         int mainSlotCount,
         Func<byte, ushort?> getItemId)
     {
-        if (slot is null or < 0 or > 0xFF
+        if (slot is null or < 0 or > byte.MaxValue
             || (slot.Value >= mainSlotCount && slot.Value != 3 && slot.Value != 250))
         {
             return false;

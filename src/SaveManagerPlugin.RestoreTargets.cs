@@ -110,7 +110,7 @@ namespace PEAKSaveManager
                 view = GetPhotonView(character);
                 selectedSlot = PlayerLoadRestoration.ResolveEquippedSlot(snapshot.inventory, character.player?.itemSlots?.Length ?? 0,
                     slot => character.player?.GetItemSlot(slot)?.prefab?.itemID);
-                if (snapshot.inventory != null && snapshot.inventory.heldItemId != 65535 && !selectedSlot.HasValue)
+                if (snapshot.inventory != null && snapshot.inventory.heldItemId != ushort.MaxValue && !selectedSlot.HasValue)
                     Instance?.Logger.LogWarning($"Saved held item {snapshot.inventory.heldItemId} is absent from native equippable slots; restoring empty hands.");
             }
             public bool IsAvailable => character != null && character.IsLocal && character.player != null &&

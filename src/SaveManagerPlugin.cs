@@ -192,7 +192,7 @@ namespace PEAKSaveManager
                         if (luggage == null) break;
                         if (!string.Equals(state.type, luggage.GetType().FullName, StringComparison.Ordinal) ||
                             !string.Equals(state.name, NormalizeObjectName(luggage.name), StringComparison.Ordinal) ||
-                            (luggage.transform.position - state.position.ToUnity()).sqrMagnitude > 20f * 20f)
+                            (luggage.transform.position - state.position.ToUnity()).sqrMagnitude > LuggageRestoration.MaxMatchDistanceSquared)
                             throw new InvalidOperationException("A luggage network identity does not match the host.");
                         targets.Add(luggage);
                     }
@@ -366,10 +366,10 @@ namespace PEAKSaveManager
             var torsoHeight = Mathf.Clamp(character.data.targetHipHeight + ragdollRadius, 0.9f, 1.4f);
             if (HasLandingSupport(character, savedPosition, torsoHeight, mask, true)) return snapshot;
             var candidates = new List<Vector3Snapshot>();
-            for (var x = -8f; x <= 8f; x += 0.5f)
-                for (var z = -8f; z <= 8f; z += 0.5f)
+            for (var x = -LandingSelection.HorizontalLimit; x <= LandingSelection.HorizontalLimit; x += 0.5f)
+                for (var z = -LandingSelection.HorizontalLimit; z <= LandingSelection.HorizontalLimit; z += 0.5f)
                 {
-                    if (x * x + z * z > 64f) continue;
+                    if (x * x + z * z > LandingSelection.HorizontalLimit * LandingSelection.HorizontalLimit) continue;
                     foreach (var hit in Physics.RaycastAll(
                         savedPosition + new Vector3(x, 10f, z), Vector3.down, 20f, mask, QueryTriggerInteraction.Ignore))
                     {
@@ -395,7 +395,7 @@ namespace PEAKSaveManager
         }
         private static bool IsSafeLandingSurface(Character character, RaycastHit hit)
         {
-            if (hit.collider == null || hit.normal.y < 0.819152f || hit.collider.attachedRigidbody != null) return false;
+            if (hit.collider == null || hit.normal.y < LandingSelection.MinimumNormalY || hit.collider.attachedRigidbody != null) return false;
             if (hit.collider.GetComponentInParent<Lava>() != null || hit.collider.GetComponentInParent<LavaRiver>() != null ||
                 hit.collider.GetComponentInParent<MovingLava>() != null || hit.collider.GetComponentInParent<Peak.KillPlane>() != null)
                 return false;

@@ -19,7 +19,7 @@ namespace PEAKSaveManager
 {
     public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallback
     {
-        private System.Collections.IEnumerator LoadSaveRoutineCore(string fullPath)
+        private IEnumerator LoadSaveRoutineCore(string fullPath)
         {
             Logger.LogInfo($"Load requested from '{fullPath}'.");
 
@@ -184,7 +184,7 @@ namespace PEAKSaveManager
             var restoredPlayers = new HashSet<Player>();
             foreach (var snapshot in envelope.players)
             {
-                string matchWarning; var player = FindPlayer(snapshot, envelope.players, out matchWarning);
+                var player = FindPlayer(snapshot, envelope.players, out var matchWarning);
                 if (player == null || !IsPlayerReadyForRestore(player))
                 {
                     LogSkippedPlayer(snapshot, matchWarning ?? GetPlayerRestoreReadinessIssue(player));
@@ -449,7 +449,7 @@ namespace PEAKSaveManager
             Logger.LogWarning($"Timed out waiting for initialized, uniquely matched player characters ({CountMatchedPlayers(players)}/{desiredMatches} ready).");
         }
 
-        private System.Collections.IEnumerator ApplyPlayerSnapshotRoutine(Player player, PlayerSnapshot snapshot)
+        private IEnumerator ApplyPlayerSnapshotRoutine(Player player, PlayerSnapshot snapshot)
         {
             if (!IsPlayerReadyForRestore(player))
             {

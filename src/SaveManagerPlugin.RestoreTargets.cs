@@ -67,11 +67,8 @@ namespace PEAKSaveManager
                 try
                 {
                     var batch = new LuggageBatch { scene = SceneManager.GetActiveScene().name };
-                    LuggageBatch captured = batch;
-                    SaveManagerPlugin plugin = Instance;
-                    batch.revision = ++plugin.luggageRevision;
-                    captured = batch;
-                    captured.states.Add(CaptureLiveLuggage(__instance));
+                    batch.revision = ++Instance.luggageRevision;
+                    batch.states.Add(CaptureLiveLuggage(__instance));
                     SendPlayerLoadEvent(view.OwnerActorNr, "luggage", Guid.NewGuid().ToString("N"), 0,
                         PhotonNetwork.ServerTimestamp + PlayerLoadRequestLifetimeMs, JsonConvert.SerializeObject(batch));
                 }

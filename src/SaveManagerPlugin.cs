@@ -299,7 +299,7 @@ namespace PEAKSaveManager
                 if (matchIndex < 0)
                 {
                     var warning = "Skipped saved luggage '" + (source.name ?? "unnamed") +
-                        "' at " + "(" + source.position?.x + ", " + source.position?.y + ", " + source.position?.z + "): " +
+                        "' at (" + source.position?.x + ", " + source.position?.y + ", " + source.position?.z + "): " +
                         "no unique nearby network object. The map may have changed; player restoration will continue.";
                     if (worldRestoreWarnings.Add(warning)) Logger.LogWarning(warning);
                     continue;

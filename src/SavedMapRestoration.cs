@@ -29,7 +29,7 @@ internal static class SavedMapRestoration
             }
 
             var trimmed = candidate.Trim();
-            if (!TryGetLevelNumber(trimmed, out var mappedNumber))
+            if (!TryGetLevelNumber(trimmed, out _))
             {
                 throw new InvalidOperationException($"Invalid saved map name '{trimmed}'.");
             }

@@ -15,6 +15,7 @@ namespace PEAKSaveManager
         private string confirmationMessage;
         private string saveNameInput = "";
         private Vector2 saveListScroll;
+        private Rect windowRect;
 
         internal void ShowWindow(bool visible) { showUi = visible; EndConfirmation(); if (visible) RefreshSaveFileList(); }
 
@@ -37,7 +38,10 @@ namespace PEAKSaveManager
             if (quitPendingSaveDecision)
                 GUI.Window(UiWindowId, new Rect((Screen.width - 420f) / 2f, (Screen.height - 180f) / 2f, 420f, 180f), DrawQuitPrompt, "Quit", windowStyle);
             else
-                GUI.Window(UiWindowId, new Rect((Screen.width - 640f) / 2f, (Screen.height - 720f) / 2f, 640f, 720f), DrawWindow, "Save Manager", windowStyle);
+            {
+                if (windowRect.width == 0f) windowRect = new Rect((Screen.width - 640f) / 2f, (Screen.height - 720f) / 2f, 640f, 720f);
+                windowRect = GUI.Window(UiWindowId, windowRect, DrawWindow, "Save Manager", windowStyle);
+            }
         }
 
         private void DrawWindow(int id)
